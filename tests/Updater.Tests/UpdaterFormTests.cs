@@ -56,7 +56,7 @@ public class UpdaterFormTests
         timer.Interval = 50;
         timer.Tick += delegate
         {
-            foreach (Form open in new List<Form>(GetOpenForms()))
+            foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
             {
                 if (!open.Modal || Answered.Contains(open)) continue;
                 Answered.Add(open);
@@ -64,11 +64,6 @@ public class UpdaterFormTests
             }
         };
         timer.Start();
-    }
-
-    private static IEnumerable<Form> GetOpenForms()
-    {
-        foreach (Form open in Application.OpenForms) yield return open;
     }
 
     private static void Run(string file, string arguments)
