@@ -546,7 +546,8 @@ public sealed class UpdateEngine
 
     private static string NormalizeRoot(string root)
     {
-        return Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string full = Path.GetFullPath(root);
+        return full == Path.GetPathRoot(full) ? full : full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 
     private static void ValidateUsbRoot(string root)

@@ -108,8 +108,10 @@ public class UpdaterFormTests
             try
             {
                 Run("mount", "--bind \"" + second + "\" \"" + second + "\"");
+                string workingDirectory = Environment.CurrentDirectory;
                 try
                 {
+                    Environment.CurrentDirectory = first;
                     UpdaterForm form = Show();
                     PumpUntil(delegate { return Find(form, "0.2.4") != null; });
                     ComboBox list = form.Controls.OfType<ComboBox>().Single();
@@ -124,6 +126,7 @@ public class UpdaterFormTests
                 }
                 finally
                 {
+                    Environment.CurrentDirectory = workingDirectory;
                     Run("umount", "\"" + second + "\"");
                 }
             }
