@@ -298,6 +298,7 @@ public sealed class UpdateEngine
         finally
         {
             Installing = false;
+            cancelRequested = false;
             try { if (Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, true); }
             catch { }
         }

@@ -163,7 +163,7 @@ public class UpdaterFormTests
     }
 
     [Fact]
-    public void StopCancelsTheDownloadAndClosingWhileBusyIsRefused()
+    public void StopCancelsTheDownloadUntilTheNextUpdateAndClosingWhileBusyIsRefused()
     {
         using (TestHost host = new TestHost())
         {
@@ -184,6 +184,11 @@ public class UpdaterFormTests
             ((Button)Find(form, "停止")).PerformClick();
             PumpUntil(delegate { return Shows(form, "更新をキャンセルしました。"); });
             Assert.Equal("old app", TestHost.App(usb, "current"));
+
+            host.StallPath = "";
+            ((Button)Find(form, "更新する")).PerformClick();
+            PumpUntil(delegate { return Find(form, "再起動") != null; });
+            Assert.Equal("new app", TestHost.App(usb, "current"));
             form.Close();
             Assert.True(form.IsDisposed);
         }
