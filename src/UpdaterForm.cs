@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
@@ -17,7 +18,7 @@ public sealed class UpdaterForm : Form
     private readonly Button updateButton = new Button();
     private readonly Button cancelButton = new Button();
     private readonly Button supportButton = new Button();
-    private readonly System.Collections.Generic.List<string> usbRoots = new System.Collections.Generic.List<string>();
+    private readonly List<string> usbRoots = new List<string>();
     private UpdateEngine engine;
     private bool busy;
     private bool suppressUsbChange;
@@ -120,7 +121,7 @@ public sealed class UpdaterForm : Form
 
     private void DiscoverAndCheck()
     {
-        System.Collections.Generic.List<string> roots = new System.Collections.Generic.List<string>();
+        List<string> roots = new List<string>();
         if (!string.IsNullOrWhiteSpace(options.UsbRoot) && UpdateEngine.IsMonsterStorageRoot(options.UsbRoot))
         {
             roots.Add(Path.GetFullPath(options.UsbRoot));
