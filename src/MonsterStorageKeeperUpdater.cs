@@ -419,8 +419,8 @@ public sealed class UpdateEngine
         map["lastCheckAt"] = DateTime.UtcNow.ToString("o");
         File.WriteAllText(path, Json.Serialize(map), new UTF8Encoding(false));
 
-        string currentVersion = Path.Combine(HiddenRoot, "app", "windows", "current", "app.version.json");
-        File.WriteAllText(currentVersion, Json.Serialize(map), new UTF8Encoding(false));
+        string appVersionPath = Path.Combine(HiddenRoot, "app", "windows", "current", "app.version.json");
+        File.WriteAllText(appVersionPath, Json.Serialize(map), new UTF8Encoding(false));
     }
 
     private void WaitForMainProcess()
